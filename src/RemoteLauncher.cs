@@ -55,11 +55,11 @@ internal static class RemoteLauncher
         // Address is a host name or IPv4 literal with an optional port. The character set keeps
         // CR, LF and ':' pairs out, so the value cannot start a new line in the connection file.
         if (value == null || value.Address == null || !Regex.IsMatch(value.Address, "^[A-Za-z0-9.-]+(:[0-9]{1,5})?$")) throw new Exception("Invalid target");
-        var partsTarget = value.Address.Split(':');
+        var parts = value.Address.Split(':');
         int port;
         // The pattern allows up to five digits, so the range is checked here. For example,
         // "host:99999" matches the pattern but fails this check.
-        if (partsTarget.Length == 2 && (!int.TryParse(partsTarget[1], out port) || port < 1 || port > 65535)) throw new Exception("Invalid port");
+        if (parts.Length == 2 && (!int.TryParse(parts[1], out port) || port < 1 || port > 65535)) throw new Exception("Invalid port");
         // A newline or NUL in the user name would add extra settings to the file, so those
         // characters are rejected.
         if (string.IsNullOrEmpty(value.Username) || value.Username.Length > 128 || value.Username.IndexOfAny(new[] { '\r', '\n', '\0' }) >= 0) throw new Exception("Invalid username");
