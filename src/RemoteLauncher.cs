@@ -172,7 +172,7 @@ internal static class RemoteLauncher
         string rdp = ConnectionText(new LaunchResponse { Address = "192.0.2.10:3389", Username = @"EXAMPLE\test" });
         if (!rdp.Contains("authentication level:i:2") || !rdp.Contains("enablecredsspsupport:i:1") || rdp.Contains("password")) return 30; checks++;
         var badRdp = new[] { new LaunchResponse { Address = "host\r\nremoteapplicationcmdline:s:bad", Username = "user" }, new LaunchResponse { Address = "host:99999", Username = "user" }, new LaunchResponse { Address = "host", Username = "user\r\npassword:s:bad" } };
-        foreach (var bad2 in badRdp) { bool failed = false; try { ConnectionText(bad2); } catch { failed = true; } if (!failed) return 31; checks++; }
+        foreach (var response in badRdp) { bool failed = false; try { ConnectionText(response); } catch { failed = true; } if (!failed) return 31; checks++; }
         // The 15 checks are 2 valid links, 9 bad links, 1 connection text and 3 bad responses.
         return checks == 15 ? 0 : 40;
     }
